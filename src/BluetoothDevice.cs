@@ -1,0 +1,21 @@
+using Windows.Devices.Bluetooth;
+using Windows.Devices.Enumeration;
+using Windows.Devices.Radios;
+using Types = AlnoVia.Types;
+
+namespace AlnoVia
+{
+    /// <summary>
+    /// Describes a found reader; DeviceID is the key for connecting, while DeviceName is for
+    /// display and need not be unique.
+    /// </summary>
+    public class BluetoothDevice
+    {
+        public string DeviceID { get; set; }
+        public string DeviceName { get; set; }
+        /// <summary>
+        /// BLE, CLASSIC or DUAL decides which Bluetooth stack is used to reach the device.
+        /// </summary>
+        public Types.BluetoothType DeviceBluetoothType { get; set; }
+    }
+}
