@@ -1,6 +1,5 @@
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
-using Windows.Devices.Radios;
 using Types = AlnoVia.Types;
 
 namespace AlnoVia

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using Windows.Foundation.Collections;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Runtime.InteropServices;
 using Windows.Foundation;
@@ -452,6 +451,38 @@ namespace AlnoVia
         }
 
 
+
+        /// <summary>
+        /// Releases the read characteristic's handler, the characteristics, the service and the
+        /// device, and clears the connection state so that a later ConnectDevice with the same id
+        /// connects anew; listeners are always told false.
+        /// </summary>
+        public void DisconnectDevice()
+        {
+            if (this.CurrentReadCharacteristic != null)
+            {
+                this.CurrentReadCharacteristic.ValueChanged -= this.Characteristic_ValueChanged;
+                this.CurrentReadCharacteristic = null;
+            }
+            this.CurrentWriteCharacteristic = null;
+            if (this.CurrentService != null)
+            {
+                this.CurrentService.Dispose();
+                this.CurrentService = null;
+            }
+            if (this.CurrentDevice != null)
+            {
+                this.CurrentDevice.ConnectionStatusChanged -= this.CurrentDevice_ConnectionStatusChanged;
+                this.CurrentDevice.Dispose();
+                this.CurrentDevice = null;
+            }
+            this.CurrentDeviceMAC = "";
+            this.isConnecting = false;
+            if (this.whenDeviceIsConnected != null)
+            {
+                this.whenDeviceIsConnected(false);
+            }
+        }
 
         public async Task SendData(byte[] data)
         {

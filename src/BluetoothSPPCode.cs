@@ -33,7 +33,7 @@ namespace AlnoVia
         private RfcommDeviceService chatService;
         private static BluetoothSPPCode uniqueInstance = null;
 
-        private BluetoothDevice  CurrentDevice { get; set; }
+        private Windows.Devices.Bluetooth.BluetoothDevice  CurrentDevice { get; set; }
 
         private string currentDeviceMac = "";
         private string CurrentDeviceName = "";
@@ -68,7 +68,7 @@ namespace AlnoVia
             // Watches only paired Bluetooth association endpoints, asking for address and
             // connection state so Updated events carry them.
             deviceWatcher =
-                    DeviceInformation.CreateWatcher("(" + BluetoothDevice.GetDeviceSelectorFromPairingState(true) + ")",
+                    DeviceInformation.CreateWatcher("(" + Windows.Devices.Bluetooth.BluetoothDevice.GetDeviceSelectorFromPairingState(true) + ")",
                                                                 requestedProperties,
                                                                 DeviceInformationKind.AssociationEndpoint);
             
@@ -174,8 +174,8 @@ namespace AlnoVia
             {
                 // The method returns once the callback is attached; success or failure is reported
                 // later through whenDeviceIsConnected, not by the returned Task.
-                var fromIdOperation = BluetoothDevice.FromIdAsync(deviceId);
-                fromIdOperation.Completed = async (IAsyncOperation < BluetoothDevice > asyncInfo, AsyncStatus asyncStatus) =>
+                var fromIdOperation = Windows.Devices.Bluetooth.BluetoothDevice.FromIdAsync(deviceId);
+                fromIdOperation.Completed = async (IAsyncOperation < Windows.Devices.Bluetooth.BluetoothDevice > asyncInfo, AsyncStatus asyncStatus) =>
                 {
                     
                     if (asyncStatus == AsyncStatus.Completed)

@@ -3,7 +3,7 @@ using System;
 
 namespace AlnoVia
 {
-    public class Types
+    public partial class Types
     {
         public Types() { }
 
