@@ -50,7 +50,6 @@ namespace AlnoVia
             serialPort.ReadTimeout = 1000;
 
             serialPort.Parity = Parity.None;
-            serialPort.DiscardNull = false;
             // VCPドライバが知っているかどうかのチェック   
             
             if (Vcp_Searching() == true)

@@ -1,11 +1,69 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
 using System.Threading.Tasks;
-using AlnoVia;
 using Xunit;
 
 namespace AlnoVia.Tests
 {
     public class ConnectionTests : ReaderTest
     {
+        private static BlockingCollection<List<BluetoothDevice>> Search(Types.BluetoothType type, string setting)
+        {
+            var lists = new BlockingCollection<List<BluetoothDevice>>();
+            Environment.SetEnvironmentVariable(Reader.Setting, setting);
+            var manager = AsBluetoothManager.SharedAsBluetoothManager();
+            manager.whenReceivedDeviceList = devices => lists.Add(devices);
+            manager.StartSearching(type);
+            return lists;
+        }
+
+        private static void StopSearching()
+        {
+            AsBluetoothManager.SharedAsBluetoothManager().StopSearching();
+            AsBluetoothManager.SharedAsBluetoothManager().whenReceivedDeviceList = null;
+        }
+
+        [Fact]
+        public void BleSearchListsReadersWithThePrefixUntilTheyGo()
+        {
+            var lists = Search(Types.BluetoothType.BluetoothBLE, reader.Entry("BLE", "OTHER-01") + ";" + reader.Entry("BLE", "PADDLE-01"));
+            try
+            {
+                var device = Assert.Single(Next(lists));
+                Assert.Equal("PADDLE-01", device.DeviceName);
+                Assert.Equal(Types.BluetoothType.BluetoothBLE, device.DeviceBluetoothType);
+                Assert.Equal(Types.BluetoothType.BluetoothBLE, AsBluetoothManager.SharedAsBluetoothManager().GetSearchBluetoothType());
+
+                Environment.SetEnvironmentVariable(Reader.Setting, reader.Entry("BLE", "OTHER-01"));
+                Assert.Empty(Next(lists));
+            }
+            finally
+            {
+                StopSearching();
+            }
+        }
+
+        [Fact]
+        public void SppSearchKeepsBothPrefixes()
+        {
+            var lists = Search(Types.BluetoothType.BluetoothSPP,
+                reader.Entry("SPP", "PADDLE-02") + ";" + reader.Entry("SPP", "OTHER-03") + ";" + reader.Entry("SPP", "AsReacher-04"));
+            try
+            {
+                Next(lists);
+                var devices = Next(lists);
+                Assert.Equal(new[] { "PADDLE-02", "AsReacher-04" }, devices.Select(d => d.DeviceName));
+                Assert.All(devices, d => Assert.Equal(Types.BluetoothType.BluetoothSPP, d.DeviceBluetoothType));
+            }
+            finally
+            {
+                StopSearching();
+            }
+        }
+
         [Fact]
         public void BleReaderIsFoundConnectedAndAnswers()
         {
@@ -18,6 +76,52 @@ namespace AlnoVia.Tests
             reader.Send("~Rv00001.2.3\r\n");
 
             Assert.Equal("1.2.3", Result(version));
+        }
+
+        [Fact]
+        public void BleReportsFalseOnDisconnectAndWhenTheReaderDrops()
+        {
+            ConnectBle();
+            var reports = Reports();
+            Sdk.Disconnect();
+            Assert.False(Next(reports));
+            reader.Drop();
+
+            ConnectBle();
+            reports = Reports();
+            Sdk.GetBattery();
+            Assert.Equal("~re\r\n", reader.ReadFrame());
+            reader.Drop();
+            Assert.False(Next(reports));
+        }
+
+        [Fact]
+        public void BleReportsFalseWhenTheReaderDoesNotListen()
+        {
+            reader.Dispose();
+            Assert.False(Connect(Types.BluetoothType.BluetoothBLE));
+        }
+
+        [Fact]
+        public void SppReaderAnswersAndReportsFalseWhenItCloses()
+        {
+            Assert.True(Connect(Types.BluetoothType.BluetoothSPP));
+            var battery = new TaskCompletionSource<int>();
+            delegates.whenReceivedBattery = b => battery.TrySetResult(b);
+            var reports = Reports();
+
+            Exchange(Sdk.GetBattery, "~re\r\n", "~Re000085\r\n");
+            Assert.Equal(85, Result(battery));
+
+            reader.Drop();
+            Assert.False(Next(reports));
+        }
+
+        [Fact]
+        public void ComPortThatIsNotThereIsRefused()
+        {
+            Assert.DoesNotContain("COM99", SerialPort.GetPortNames());
+            Assert.Equal(1u, Sdk.Connect("COM99", 115200));
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using AlnoVia;
 using Xunit;
 
 namespace AlnoVia.Tests
@@ -24,12 +23,10 @@ namespace AlnoVia.Tests
         public Reader()
         {
             listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
-        public int Port
-        {
-            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        }
+        public int Port { get; private set; }
 
         public string Entry(string kind, string name)
         {
@@ -85,11 +82,12 @@ namespace AlnoVia.Tests
         }
 
         /// <summary>
-        /// Closes the connection as a reader that goes away does.
+        /// Closes the connection as a reader that goes away does; the next read takes a new one.
         /// </summary>
         public void Drop()
         {
             Accept().Close();
+            client = null;
         }
 
         public void Dispose()

@@ -1,6 +1,6 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using AlnoVia;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +26,33 @@ namespace AlnoVia.Tests
         {
             Assert.True(source.Task.Wait(Reader.Wait), "nothing reached the delegate");
             return source.Task.Result;
+        }
+
+        protected static T Next<T>(BlockingCollection<T> queue)
+        {
+            T item;
+            Assert.True(queue.TryTake(out item, Reader.Wait), "nothing reached the delegate");
+            return item;
+        }
+
+        /// <summary>
+        /// Makes the request, checks the frame that goes out and answers it.
+        /// </summary>
+        protected void Exchange(Func<uint> request, string frame, string reply)
+        {
+            request();
+            Assert.Equal(frame, reader.ReadFrame());
+            reader.Send(reply);
+        }
+
+        /// <summary>
+        /// From now on, what whenDeviceIsConnected reports.
+        /// </summary>
+        protected BlockingCollection<bool> Reports()
+        {
+            var reports = new BlockingCollection<bool>();
+            delegates.whenDeviceIsConnected = isConnected => reports.Add(isConnected);
+            return reports;
         }
 
         /// <summary>
