@@ -45,6 +45,7 @@ namespace Windows.Storage.Streams
     {
         private readonly Stream stream;
         private readonly List<byte> loaded = new List<byte>();
+        private volatile bool disposed;
 
         public DataReader(IInputStream inputStream)
         {
@@ -55,7 +56,7 @@ namespace Windows.Storage.Streams
 
         /// <summary>
         /// Waits for bytes: with Partial it returns as soon as some arrive, else once count have;
-        /// 0 when the peer has closed.
+        /// 0 when the peer has closed, an error when this reader is disposed while it waits.
         /// </summary>
         public IAsyncOperation<uint> LoadAsync(uint count)
         {
@@ -69,6 +70,10 @@ namespace Windows.Storage.Streams
                     read = stream.Read(buffer, total, buffer.Length - total);
                     total += read;
                 } while (read > 0 && total < buffer.Length && InputStreamOptions != InputStreamOptions.Partial);
+                if (disposed)
+                {
+                    throw new OperationCanceledException("The reader was disposed while it waited.");
+                }
                 lock (loaded)
                 {
                     loaded.AddRange(new ArraySegment<byte>(buffer, 0, total));
@@ -88,6 +93,7 @@ namespace Windows.Storage.Streams
 
         public void Dispose()
         {
+            disposed = true;
             stream.Dispose();
         }
     }
