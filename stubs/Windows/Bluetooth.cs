@@ -21,7 +21,6 @@ namespace Windows.Devices.Bluetooth
 
     public enum BluetoothCacheMode
     {
-        Cached,
         Uncached
     }
 

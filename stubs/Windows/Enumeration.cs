@@ -10,14 +10,7 @@ namespace Windows.Devices.Enumeration
 {
     public enum DeviceInformationKind
     {
-        Unknown,
-        DeviceInterface,
-        DeviceContainer,
-        Device,
-        DeviceInterfaceClass,
-        AssociationEndpoint,
-        AssociationEndpointContainer,
-        AssociationEndpointService
+        AssociationEndpoint
     }
 
     public enum DeviceWatcherStatus
@@ -25,9 +18,7 @@ namespace Windows.Devices.Enumeration
         Created,
         Started,
         EnumerationCompleted,
-        Stopping,
-        Stopped,
-        Aborted
+        Stopped
     }
 
     public class DeviceInformation

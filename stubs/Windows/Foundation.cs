@@ -9,7 +9,6 @@ namespace Windows.Foundation
     {
         Started,
         Completed,
-        Canceled,
         Error
     }
 

@@ -12,30 +12,23 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattCommunicationStatus
     {
         Success,
-        Unreachable,
-        ProtocolError,
-        AccessDenied
+        Unreachable
     }
 
     public enum GattWriteOption
     {
-        WriteWithResponse,
-        WriteWithoutResponse
+        WriteWithResponse
     }
 
     public enum GattProtectionLevel
     {
-        Plain,
-        AuthenticationRequired,
-        EncryptionRequired,
-        EncryptionAndAuthenticationRequired
+        Plain
     }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
         None,
-        Notify,
-        Indicate
+        Notify
     }
 
     public class GattDeviceServicesResult

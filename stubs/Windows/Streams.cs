@@ -22,8 +22,7 @@ namespace Windows.Storage.Streams
     public enum InputStreamOptions
     {
         None,
-        Partial,
-        ReadAhead
+        Partial
     }
 
     internal class ByteBuffer : IBuffer

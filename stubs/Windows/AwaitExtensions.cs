@@ -6,7 +6,7 @@ using Windows.Foundation;
 
 namespace System
 {
-    public static class WindowsRuntimeSystemExtensions
+    public static class AwaitExtensions
     {
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> operation)
         {
