@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
@@ -10,22 +8,6 @@ namespace AlnoVia.Tests
 {
     public class ConnectionTests : ReaderTest
     {
-        private static BlockingCollection<List<BluetoothDevice>> Search(Types.BluetoothType type, string setting)
-        {
-            var lists = new BlockingCollection<List<BluetoothDevice>>();
-            Environment.SetEnvironmentVariable(Reader.Setting, setting);
-            var manager = AsBluetoothManager.SharedAsBluetoothManager();
-            manager.whenReceivedDeviceList = devices => lists.Add(devices);
-            manager.StartSearching(type);
-            return lists;
-        }
-
-        private static void StopSearching()
-        {
-            AsBluetoothManager.SharedAsBluetoothManager().StopSearching();
-            AsBluetoothManager.SharedAsBluetoothManager().whenReceivedDeviceList = null;
-        }
-
         [Fact]
         public void BleSearchListsReadersWithThePrefixUntilTheyGo()
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -56,30 +57,22 @@ namespace AlnoVia.Tests
         }
 
         /// <summary>
-        /// Searches until a reader of this name is listed, then stops searching.
+        /// Points the setting at these readers and searches; each list the manager reports is queued.
         /// </summary>
-        protected static BluetoothDevice Find(Types.BluetoothType type, string name)
+        protected static BlockingCollection<List<BluetoothDevice>> Search(Types.BluetoothType type, string setting)
         {
+            var lists = new BlockingCollection<List<BluetoothDevice>>();
+            Environment.SetEnvironmentVariable(Reader.Setting, setting);
             var manager = AsBluetoothManager.SharedAsBluetoothManager();
-            var found = new TaskCompletionSource<BluetoothDevice>();
-            manager.whenReceivedDeviceList = devices =>
-            {
-                var device = devices.Find(d => d.DeviceName == name);
-                if (device != null)
-                {
-                    found.TrySetResult(device);
-                }
-            };
+            manager.whenReceivedDeviceList = devices => lists.Add(devices);
             manager.StartSearching(type);
-            try
-            {
-                return Result(found);
-            }
-            finally
-            {
-                manager.StopSearching();
-                manager.whenReceivedDeviceList = null;
-            }
+            return lists;
+        }
+
+        protected static void StopSearching()
+        {
+            AsBluetoothManager.SharedAsBluetoothManager().StopSearching();
+            AsBluetoothManager.SharedAsBluetoothManager().whenReceivedDeviceList = null;
         }
 
         /// <summary>
@@ -87,8 +80,16 @@ namespace AlnoVia.Tests
         /// </summary>
         protected bool Connect(Types.BluetoothType type, string name = "PADDLE-01")
         {
-            Environment.SetEnvironmentVariable(Reader.Setting, reader.Entry(type == Types.BluetoothType.BluetoothBLE ? "BLE" : "SPP", name));
-            var device = Find(type, name);
+            var lists = Search(type, reader.Entry(type == Types.BluetoothType.BluetoothBLE ? "BLE" : "SPP", name));
+            BluetoothDevice device;
+            try
+            {
+                device = Assert.Single(Next(lists));
+            }
+            finally
+            {
+                StopSearching();
+            }
             var report = new TaskCompletionSource<bool>();
             delegates.whenDeviceIsConnected = isConnected => report.TrySetResult(isConnected);
             Sdk.SetDelegates(delegates);

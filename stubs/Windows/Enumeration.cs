@@ -137,7 +137,6 @@ namespace Windows.Devices.Enumeration
         private const string KindTag = "StandIn.Kind:=";
 
         public string Id;
-        public string Kind;
         public string Name;
         public string Host;
         public string Port;
@@ -171,7 +170,6 @@ namespace Windows.Devices.Enumeration
                     devices.Add(new StandInDevice
                     {
                         Id = entry,
-                        Kind = kind,
                         Name = entry.Substring(kindEnd + 1, nameEnd - kindEnd - 1),
                         Host = entry.Substring(nameEnd + 1, hostEnd - nameEnd - 1),
                         Port = entry.Substring(hostEnd + 1)
