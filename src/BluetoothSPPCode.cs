@@ -192,9 +192,7 @@ namespace AlnoVia
 
                         if (rfCommServices.Services.Count > 0)
                         {
-                            // Takes the second RFCOMM service, so a device that lists exactly one
-                            // service throws here inside the callback, outside the outer catch.
-                            chatService = rfCommServices.Services[1];
+                            chatService = rfCommServices.Services[0];
                             if (chatSocket == null)
                             {
                                 chatSocket = new StreamSocket();

@@ -114,8 +114,8 @@ namespace Windows.Devices.Bluetooth
     }
 
     /// <summary>
-    /// A Bluetooth classic (SPP) reader: it lists two RFCOMM services, and the second, its serial
-    /// port, is reached at the entry's endpoint.
+    /// A Bluetooth classic (SPP) reader: it lists one RFCOMM service, its serial port, reached at
+    /// the entry's endpoint.
     /// </summary>
     public class BluetoothDevice
     {
@@ -145,7 +145,6 @@ namespace Windows.Devices.Bluetooth
         {
             return AsyncOperation<RfcommDeviceServicesResult>.OnRadio(() => new RfcommDeviceServicesResult(new[]
             {
-                new RfcommDeviceService(new HostName(device.Host), ""),
                 new RfcommDeviceService(new HostName(device.Host), device.Port)
             }));
         }
