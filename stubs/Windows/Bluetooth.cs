@@ -56,14 +56,15 @@ namespace Windows.Devices.Bluetooth
         }
 
         /// <summary>
-        /// Opens the link; the operation ends in Error when the id is unknown or the reader refuses.
+        /// Opens the link; the result is null when the reader has gone, and the operation ends in
+        /// Error when the id is no reader's or the reader refuses.
         /// </summary>
         public static IAsyncOperation<BluetoothLEDevice> FromIdAsync(string deviceId)
         {
             return AsyncOperation<BluetoothLEDevice>.OnRadio(() =>
             {
                 var device = StandInDevice.Find(deviceId, "BLE");
-                return new BluetoothLEDevice(device, Link.Open(device.Host, device.Port));
+                return device == null ? null : new BluetoothLEDevice(device, Link.Open(device.Host, device.Port));
             });
         }
 
@@ -136,9 +137,16 @@ namespace Windows.Devices.Bluetooth
             return StandInDevice.Selector("SPP", pairingState);
         }
 
+        /// <summary>
+        /// Null when the reader has gone; Error when the id is no reader's.
+        /// </summary>
         public static IAsyncOperation<BluetoothDevice> FromIdAsync(string deviceId)
         {
-            return AsyncOperation<BluetoothDevice>.OnRadio(() => new BluetoothDevice(StandInDevice.Find(deviceId, "SPP")));
+            return AsyncOperation<BluetoothDevice>.OnRadio(() =>
+            {
+                var device = StandInDevice.Find(deviceId, "SPP");
+                return device == null ? null : new BluetoothDevice(device);
+            });
         }
 
         public IAsyncOperation<RfcommDeviceServicesResult> GetRfcommServicesAsync(BluetoothCacheMode cacheMode)

@@ -157,8 +157,12 @@ namespace Windows.Devices.Enumeration
         /// </summary>
         public static List<StandInDevice> InRange(string kind)
         {
+            return Parse(Environment.GetEnvironmentVariable(Setting) ?? "", kind);
+        }
+
+        private static List<StandInDevice> Parse(string setting, string kind)
+        {
             var devices = new List<StandInDevice>();
-            var setting = Environment.GetEnvironmentVariable(Setting) ?? "";
             foreach (var part in setting.Split(';'))
             {
                 var entry = part.Trim();
@@ -180,16 +184,17 @@ namespace Windows.Devices.Enumeration
         }
 
         /// <summary>
-        /// The reader with this Id while it is in the setting; an unknown Id throws.
+        /// The reader with this Id while it is in the setting, null once it has gone, as Windows
+        /// answers for a device that is no longer available; an Id that is no entry of this kind
+        /// throws.
         /// </summary>
         public static StandInDevice Find(string id, string kind)
         {
-            var device = InRange(kind).Find(d => d.Id == id);
-            if (device == null)
+            if (Parse(id, kind).Count != 1)
             {
-                throw new ArgumentException("No reader in range has the id " + id);
+                throw new ArgumentException("No reader can have the id " + id);
             }
-            return device;
+            return InRange(kind).Find(d => d.Id == id);
         }
     }
 }
