@@ -28,10 +28,10 @@ namespace AlnoVia
         {
             bluetoothLECode = BluetoothLECode.SharedBluetoothLECode();
             bluetoothSPPCode = BluetoothSPPCode.SharedBluetoothSPPCode();
-            // Both back ends report to the same handler, so each entry is tagged with the type of
-            // the last StartSearching call, not with the watcher that found it.
-            bluetoothLECode.whenDeviceWatched += new BluetoothLECode.WhenDeviceWatched(WhenDeviceWatched);
-            bluetoothSPPCode.whenDeviceWatched += new BluetoothSPPCode.WhenDeviceWatched(WhenDeviceWatched);
+            // Both back ends report to the same handler, each entry tagged with the type of the
+            // watcher that found it.
+            bluetoothLECode.whenDeviceWatched += devices => WhenDeviceWatched(devices, Types.BluetoothType.BluetoothBLE);
+            bluetoothSPPCode.whenDeviceWatched += devices => WhenDeviceWatched(devices, Types.BluetoothType.BluetoothSPP);
         }
         public static AsBluetoothManager SharedAsBluetoothManager()
         {
@@ -56,7 +56,7 @@ namespace AlnoVia
         /// Builds a fresh list on every callback, so the caller receives whatever list the watcher
         /// passes, not an accumulated one; an empty input yields an empty list.
         /// </summary>
-        private void WhenDeviceWatched(List<Windows.Devices.Enumeration.DeviceInformation> devices)
+        private void WhenDeviceWatched(List<Windows.Devices.Enumeration.DeviceInformation> devices, Types.BluetoothType type)
         {
             BluetoothDevice tempDevice = null;
             List<BluetoothDevice> tempDeviceList = new List<BluetoothDevice>();
@@ -65,7 +65,7 @@ namespace AlnoVia
                 tempDevice = new BluetoothDevice();
                 tempDevice.DeviceID = devices[i].Id;
                 tempDevice.DeviceName = devices[i].Name;
-                tempDevice.DeviceBluetoothType = BluetoothTypeProp;
+                tempDevice.DeviceBluetoothType = type;
                 tempDeviceList.Add(tempDevice);
             }
             if(whenReceivedDeviceList != null)
@@ -77,8 +77,7 @@ namespace AlnoVia
 
         public void StartSearching(Types.BluetoothType type)
         {
-            // Stored before the watcher starts so early callbacks and StopSearching see the new
-            // type.
+            // Stored before the watcher starts so GetSearchBluetoothType sees the new type.
             BluetoothTypeProp = type;
             if (type == Types.BluetoothType.BluetoothBLE)
             {
@@ -91,16 +90,9 @@ namespace AlnoVia
         }
         public void StopSearching()
         {
-            // Stops only the watcher of the last requested type; if none was requested, the
-            // default enum value decides which one.
-            if (BluetoothTypeProp == Types.BluetoothType.BluetoothBLE)
-            {
-                bluetoothLECode.StopBleDeviceWatcher();
-            }
-            else
-            {
-                bluetoothSPPCode.StopSppDeviceWatcher();
-            }
+            // Stops both watchers, since a search of the other type may still run.
+            bluetoothLECode.StopBleDeviceWatcher();
+            bluetoothSPPCode.StopSppDeviceWatcher();
         }
         public Types.BluetoothType GetSearchBluetoothType()
         {

@@ -69,9 +69,9 @@ namespace AlnoVia
         private const GattClientCharacteristicConfigurationDescriptorValue CHARACTERISTIC_NOTIFICATION_TYPE = GattClientCharacteristicConfigurationDescriptorValue.Notify;
 
         /// <summary>
-        /// Connection-phase flag. SelectDeviceService sets it once a service is found, and
-        /// EnableNotifications clears it when the descriptor write completes. While it is set, a
-        /// Disconnected status on the current device raises no callback.
+        /// Connection-phase flag. SelectDeviceService sets it once a service is found, and it is
+        /// cleared when the descriptor write ends or the read characteristic is not found. While
+        /// it is set, a Disconnected status on the current device raises no callback.
         /// </summary>
         private bool asyncLock = false;
 
@@ -83,6 +83,8 @@ namespace AlnoVia
             // results to unpaired LE devices.
             string[] requestedProperties = new string[] { "System.Devices.Aep.DeviceAddress", "System.Devices.Aep.IsConnected" };
 
+            // A watcher still running from an earlier Start is stopped first.
+            StopBleDeviceWatcher();
             deviceWatcher =
                     DeviceInformation.CreateWatcher(
                         BluetoothLEDevice.GetDeviceSelectorFromPairingState(false),
@@ -182,12 +184,18 @@ namespace AlnoVia
             }
             if (CurrentDevice != null)
             {
+                CurrentDevice.ConnectionStatusChanged -= this.CurrentDevice_ConnectionStatusChanged;
                 CurrentDevice.Dispose();
+                CurrentDevice = null;
             }
             if (CurrentService != null)
             {
                 CurrentService.Dispose();
+                CurrentService = null;
             }
+            // The characteristics belong to the disposed service, so they are dropped with it.
+            this.CurrentReadCharacteristic = null;
+            this.CurrentWriteCharacteristic = null;
             // Thread.Sleep blocks the calling thread for 200 ms after the old device and service
             // are disposed, before the new connection is requested.
             Thread.Sleep(200);
@@ -200,7 +208,8 @@ namespace AlnoVia
                 // sees exceptions thrown while starting the operation.
                 BluetoothLEDevice.FromIdAsync(deviceId).Completed = async (asyncInfo, asyncStatus) =>
                 {
-                    if (AsyncStatus.Completed == asyncStatus)
+                    // A device that is no longer available completes with a null result.
+                    if (AsyncStatus.Completed == asyncStatus && asyncInfo.GetResults() != null)
                     {
                         this.CurrentDevice = asyncInfo.GetResults();
                         this.CurrentDeviceName = this.CurrentDevice.Name;
@@ -209,6 +218,8 @@ namespace AlnoVia
                     }
                     else
                     {
+                        this.isConnecting = false;
+                        this.CurrentDeviceMAC = "";
                         if (this.whenDeviceIsConnected != null)
                         {
                             this.whenDeviceIsConnected(false);
@@ -322,6 +333,16 @@ namespace AlnoVia
                     if (Result.Characteristics.Count > 0)
                     {
                         this.CurrentWriteCharacteristic = Result.Characteristics[CHARACTERISTIC_INDEX];
+                        // When the read lookup finished first, the connection is reported here.
+                        if (this.CurrentReadCharacteristic != null)
+                        {
+                            this.StopBleDeviceWatcher();
+                            if (this.whenDeviceIsConnected != null)
+                            {
+                                this.whenDeviceIsConnected(true);
+                                this.isConnecting = false;
+                            }
+                        }
                     }
                     else
                     {
@@ -362,8 +383,8 @@ namespace AlnoVia
                         await this.EnableNotifications(this.CurrentReadCharacteristic);
 
                         // Connection is reported as true only when both characteristics have
-                        // arrived. The write lookup runs concurrently, so if it finishes after
-                        // this point the true callback is not raised here.
+                        // arrived. The write lookup runs concurrently; if it finishes after this
+                        // point, its own handler raises the true callback.
                         if (this.CurrentReadCharacteristic != null && this.CurrentWriteCharacteristic != null)
                         {
                             // The watcher is stopped once the device is ready, so no further scan
@@ -384,6 +405,7 @@ namespace AlnoVia
                     {
                         this.isConnecting = false;
                         this.CurrentDeviceMAC = "";
+                        this.asyncLock = false;
                         Log.Info("CurrentReadCharacteristic count = 0(" + CurrentDeviceName + ")");
                         if (this.whenDeviceIsConnected != null)
                         {
@@ -393,6 +415,7 @@ namespace AlnoVia
                 }
                 else
                 {
+                    this.asyncLock = false;
                     if (this.whenDeviceIsConnected != null)
                     {
                         this.whenDeviceIsConnected(false);
@@ -426,6 +449,7 @@ namespace AlnoVia
                 }
                 else
                 {
+                    this.asyncLock = false;
                     if (this.whenDeviceIsConnected != null)
                     {
                         this.whenDeviceIsConnected(false);

@@ -66,7 +66,9 @@ namespace AlnoVia
         {
             string[] requestedProperties = { "System.Devices.Aep.DeviceAddress", "System.Devices.Aep.IsConnected" };
             // Watches only paired Bluetooth association endpoints, asking for address and
-            // connection state so Updated events carry them.
+            // connection state so Updated events carry them. A watcher still running from an
+            // earlier Start is stopped first.
+            StopSppDeviceWatcher();
             deviceWatcher =
                     DeviceInformation.CreateWatcher("(" + Windows.Devices.Bluetooth.BluetoothDevice.GetDeviceSelectorFromPairingState(true) + ")",
                                                                 requestedProperties,
@@ -155,15 +157,15 @@ namespace AlnoVia
         {
             
             // Skip when a connect to the same id is already in progress, or a socket is already
-            // open to the remembered service.
+            // open to this device.
             if ((isConnecting == true && currentDeviceMac == deviceId)
-                || (currentDeviceMac != "" && chatSocket != null && chatSocket.Information.RemoteServiceName == currentRemoteServiceName)
+                || (currentDeviceMac != "" && chatSocket != null && currentDeviceMac == deviceId)
                 )
             {
                 return;
             }
-            // An open socket to a different service is torn down before reconnecting.
-            if(currentDeviceMac != "" && chatSocket != null && chatSocket.Information.RemoteServiceName != currentRemoteServiceName)
+            // An open socket to a different device is torn down before reconnecting.
+            if(currentDeviceMac != "" && chatSocket != null && currentDeviceMac != deviceId)
             {
                 DisconnectDevice();
             }
@@ -178,7 +180,8 @@ namespace AlnoVia
                 fromIdOperation.Completed = async (IAsyncOperation < Windows.Devices.Bluetooth.BluetoothDevice > asyncInfo, AsyncStatus asyncStatus) =>
                 {
                     
-                    if (asyncStatus == AsyncStatus.Completed)
+                    // A device that is no longer available completes with a null result.
+                    if (asyncStatus == AsyncStatus.Completed && asyncInfo.GetResults() != null)
                     {
                         var results = asyncInfo.GetResults();
 
@@ -265,6 +268,15 @@ namespace AlnoVia
                             }
                         }
                     }
+                    else
+                    {
+                        isConnecting = false;
+                        currentDeviceMac = "";
+                        if (whenDeviceIsConnected != null)
+                        {
+                            whenDeviceIsConnected(false);
+                        }
+                    }
                 };
             }
             catch (Exception ex)
@@ -331,11 +343,10 @@ namespace AlnoVia
                         {
                             Task task = Task.Run(() =>
                               {
-                                  // After 4 s the connected callback is raised again; the callback
-                                  // is not null-checked inside the task.
+                                  // After 4 s the connected callback is raised again, if one is set.
                                   Thread.Sleep(4000);
                                   Console.WriteLine(DateTime.Now.ToString("G") + "reboot");
-                                  whenDeviceIsConnected(true);
+                                  whenDeviceIsConnected?.Invoke(true);
                               });
                         }
                     }
@@ -361,9 +372,9 @@ namespace AlnoVia
                 {
                     Log.Error("SPP: The I/O operation has been aborted because of either a thread exit or an application request(" + CurrentDeviceName + ")");
                     
-                    // After restarting the loop, execution still falls through to the disconnect
-                    // below.
+                    // The loop is restarted and the connection kept.
                     ReceiveDataLoop();
+                    return;
                 }
                 // The device has been disconnected while its connection was open      
 

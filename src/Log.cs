@@ -68,7 +68,7 @@ namespace AlnoVia
         /// </summary>
         public static void Info(string msg,Exception ex=null)
         {
-            WriteLog(LogMode.Info,msg);
+            WriteLog(LogMode.Info,msg,ex);
         }
 
         public static void Warning(string msg)

@@ -42,6 +42,11 @@ namespace AlnoVia
                 }
             }
 
+            // An open port keeps its name, so Connect on it fails.
+            if (serialPort.IsOpen)
+            {
+                return 1;
+            }
             serialPort.PortName = Vcp_Port;
             serialPort.BaudRate = Vcp_Baud;
             serialPort.DataBits = DataBits;
@@ -77,8 +82,6 @@ namespace AlnoVia
                 return 1;
             }
 
-            // Calling Connect again on an open port adds a second handler, so each chunk would be
-            // delivered twice.
             serialPort.DataReceived += new SerialDataReceivedEventHandler(Serialport_DataReceived);
 
             return 0;
@@ -105,11 +108,14 @@ namespace AlnoVia
                 {
                     serialPort.DataReceived -= new SerialDataReceivedEventHandler(Serialport_DataReceived);
                     // Release runs on a pool thread so Disconnect returns at once; the port may
-                    // still be open when it does.
+                    // still be open when it does. It is released through its own reference, and
+                    // a Connect that follows gets a port object of its own.
+                    var port = serialPort;
+                    serialPort = new SerialPort();
                     Task.Run(() =>
                     {
-                        serialPort.Dispose();
-                        serialPort.Close();
+                        port.Dispose();
+                        port.Close();
                     });
                     
                 }

@@ -62,11 +62,11 @@ namespace AlnoVia
         public uint Connect(BluetoothDevice bluetoothDevice)
         {
             // Always returns 0. The Bluetooth link's state is reported later through
-            // whenDeviceIsConnected.
+            // whenDeviceIsConnected, whose delegate is handed over before the connect starts.
             _handler = new AsBluetoothProtocol(bluetoothDevice);
+            ((AsBluetoothProtocol)_handler).SetDelegate(ReceiveData, DeviceIsConnected);
             _handler.Connect();
 
-            ((AsBluetoothProtocol)_handler).SetDelegate(ReceiveData, DeviceIsConnected);
             return 0;
         }
 
@@ -949,9 +949,10 @@ namespace AlnoVia
 
         public uint SetTemperature(int onOff,double threshold,int action)
         {
-            // The threshold is formatted with two decimals and the '.' is removed. Example: 25.5
-            // becomes "25.50", then "2550", so the command is "onOff,2550,action".
-            string writeData = $"{onOff},{(threshold.ToString("F2").Replace(".",""))},{action}";
+            // The threshold is formatted with two decimals, whatever the culture, and the '.' is
+            // removed. Example: 25.5 becomes "25.50", then "2550", so the command is
+            // "onOff,2550,action".
+            string writeData = $"{onOff},{(threshold.ToString("F2", System.Globalization.CultureInfo.InvariantCulture).Replace(".",""))},{action}";
             var bt = Encoding.Default.GetBytes(writeData);
             int len = bt.Length + 5;
             command = new byte[len];
@@ -1200,17 +1201,19 @@ namespace AlnoVia
                                 velviVelDelegate.whenReceivedBaudRate?.Invoke(int.Parse(Encoding.ASCII.GetString(dataStr)));
                                 break;
                             case 0x49:
-                                // The payload is turned into hex text and split on "2C", the hex
-                                // of ','. The first piece is dropped, and each remaining piece's
-                                // hex digits are read as one integer. Example: the bytes 2C 01 C2
-                                // 00 give "01C200", which becomes 115200, reported as "115200bps".
-                                recvStrArr = BitConverter.ToString(dataStr).Replace("-", "").Split(new string[] { "2C" }, StringSplitOptions.None);
+                                // The payload is turned into hex text, a '-' between bytes, and
+                                // split on "2C", the hex of ','; the '-' keeps a 2C across two
+                                // bytes from matching. The first piece is dropped, and each
+                                // remaining piece's hex digits are read as one integer. Example:
+                                // the bytes 2C 01 C2 00 give "01C200", which becomes 115200,
+                                // reported as "115200bps".
+                                recvStrArr = BitConverter.ToString(dataStr).Split(new string[] { "2C" }, StringSplitOptions.None);
                                 if (recvStrArr.Length > 1)
                                 {
                                     var result = recvStrArr.Skip(1).ToArray();
                                     for (int i = 0; i < result.Length; i++)
                                     {
-                                        result[i] = Convert.ToInt32(result[i], 16) + "bps";
+                                        result[i] = Convert.ToInt32(result[i].Replace("-", ""), 16) + "bps";
                                     }
                                     velviVelDelegate.whenReceivedBaudRateList?.Invoke(result);
                                 }

@@ -47,6 +47,29 @@ namespace AlnoVia.Tests
         }
 
         [Fact]
+        public void SearchesOfBothTypesTagEachReaderWithTheTypeThatFoundIt()
+        {
+            var lists = Search(Types.BluetoothType.BluetoothBLE, reader.Entry("BLE", "PADDLE-B1"));
+            try
+            {
+                Next(lists);
+                var both = reader.Entry("BLE", "PADDLE-B1") + ";" + reader.Entry("SPP", "PADDLE-S1");
+                Environment.SetEnvironmentVariable(Reader.Setting, both);
+                AsBluetoothManager.SharedAsBluetoothManager().StartSearching(Types.BluetoothType.BluetoothSPP);
+                Assert.Equal(Types.BluetoothType.BluetoothSPP, Assert.Single(Next(lists)).DeviceBluetoothType);
+
+                Environment.SetEnvironmentVariable(Reader.Setting, both + ";" + reader.Entry("BLE", "PADDLE-B2"));
+                var devices = Next(lists);
+                Assert.Equal(new[] { "PADDLE-B1", "PADDLE-B2" }, devices.Select(d => d.DeviceName));
+                Assert.All(devices, d => Assert.Equal(Types.BluetoothType.BluetoothBLE, d.DeviceBluetoothType));
+            }
+            finally
+            {
+                StopSearching();
+            }
+        }
+
+        [Fact]
         public void BleReaderIsFoundConnectedAndAnswers()
         {
             ConnectBle();
@@ -82,6 +105,65 @@ namespace AlnoVia.Tests
         {
             reader.Dispose();
             Assert.False(Connect(Types.BluetoothType.BluetoothBLE));
+        }
+
+        [Fact]
+        public void AReaderThatHasGoneOrAnIdOfNoneIsReportedFalseEachTime()
+        {
+            Sdk.SetDelegates(delegates);
+            foreach (var type in new[] { Types.BluetoothType.BluetoothBLE, Types.BluetoothType.BluetoothSPP })
+            {
+                var device = Find(type, reader.Entry(Kind(type), "PADDLE-01"));
+                Environment.SetEnvironmentVariable(Reader.Setting, null);
+                var reports = Reports();
+                Sdk.Connect(device);
+                Assert.False(Next(reports));
+
+                device.DeviceID = "none";
+                Sdk.Connect(device);
+                Assert.False(Next(reports));
+                Sdk.Connect(device);
+                Assert.False(Next(reports));
+            }
+        }
+
+        [Fact]
+        public void BleSwitchesToASecondReader()
+        {
+            ConnectBle();
+            using (var second = new Reader())
+            {
+                var device = Find(Types.BluetoothType.BluetoothBLE, second.Entry("BLE", "PADDLE-02"));
+                var reports = Reports();
+                var battery = new TaskCompletionSource<int>();
+                delegates.whenReceivedBattery = b => battery.TrySetResult(b);
+
+                Sdk.Connect(device);
+                Assert.True(Next(reports));
+                Sdk.GetBattery();
+                Assert.Equal("~re\r\n", second.ReadFrame());
+                second.Send("~Re000085\r\n");
+                Assert.Equal(85, Result(battery));
+                bool again;
+                Assert.False(reports.TryTake(out again, 300), "a second report came");
+            }
+        }
+
+        [Fact]
+        public void SppSwitchesToASecondReader()
+        {
+            Assert.True(Connect(Types.BluetoothType.BluetoothSPP));
+            using (var second = new Reader())
+            {
+                var device = Find(Types.BluetoothType.BluetoothSPP, second.Entry("SPP", "PADDLE-02"));
+                var reports = Reports();
+
+                Sdk.Connect(device);
+                Assert.False(Next(reports));
+                Assert.True(Next(reports));
+                Sdk.GetBattery();
+                Assert.Equal("~re\r\n", second.ReadFrame());
+            }
         }
 
         [Fact]

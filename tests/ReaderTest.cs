@@ -76,20 +76,32 @@ namespace AlnoVia.Tests
         }
 
         /// <summary>
-        /// Connects to this test's reader and returns what whenDeviceIsConnected reported first.
+        /// Searches the one reader of this setting and returns it.
         /// </summary>
-        protected bool Connect(Types.BluetoothType type, string name = "PADDLE-01")
+        protected static BluetoothDevice Find(Types.BluetoothType type, string setting)
         {
-            var lists = Search(type, reader.Entry(type == Types.BluetoothType.BluetoothBLE ? "BLE" : "SPP", name));
-            BluetoothDevice device;
+            var lists = Search(type, setting);
             try
             {
-                device = Assert.Single(Next(lists));
+                return Assert.Single(Next(lists));
             }
             finally
             {
                 StopSearching();
             }
+        }
+
+        protected static string Kind(Types.BluetoothType type)
+        {
+            return type == Types.BluetoothType.BluetoothBLE ? "BLE" : "SPP";
+        }
+
+        /// <summary>
+        /// Connects to this test's reader and returns what whenDeviceIsConnected reported first.
+        /// </summary>
+        protected bool Connect(Types.BluetoothType type, string name = "PADDLE-01")
+        {
+            var device = Find(type, reader.Entry(Kind(type), name));
             var report = new TaskCompletionSource<bool>();
             delegates.whenDeviceIsConnected = isConnected => report.TrySetResult(isConnected);
             Sdk.SetDelegates(delegates);

@@ -37,8 +37,8 @@ namespace AlnoVia.Tests
             Exchange(Sdk.GetFrequency, "~rL\r\n", "~RL00000\r\n");
             Assert.Empty(Next(frequency));
 
-            Exchange(Sdk.GetBaudRateList, "~rI\r\n", "~RI0000,\u0001\u00C2\u0000\r\n");
-            Assert.Equal(new[] { "115200bps" }, Result(baudRates));
+            Exchange(Sdk.GetBaudRateList, "~rI\r\n", "~RI0000,\u0001\u00C2\u0000,\u0000\u0012\u00C0\r\n");
+            Assert.Equal(new[] { "115200bps", "4800bps" }, Result(baudRates));
 
             Exchange(Sdk.GetFrequencyList, "~r9\r\n", "~R900002,920.5,921.0\r\n");
             Assert.Equal(new[] { "920.5MHz", "921.0MHz" }, Result(frequencies));

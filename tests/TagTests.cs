@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -195,7 +196,16 @@ namespace AlnoVia.Tests
             delegates.whenReceivedTemperature = t => temperature.TrySetResult(t);
             delegates.whenReceivedWorkTemperature = (t, threshold) => work.TrySetResult(Tuple.Create(t, threshold));
 
-            Exchange(() => Sdk.SetTemperature(1, 25.5, 0), "~wT1,2550,0\r\n", "~WT0000\r\n");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Exchange(() => Sdk.SetTemperature(1, 25.5, 0), "~wT1,2550,0\r\n", "~WT0000\r\n");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             Assert.Equal("set", Next(results));
 
             Exchange(Sdk.GetTemperature, "~rT\r\n", "~RT00001,2550,0,2310\r\n");
