@@ -44,15 +44,15 @@ namespace AlnoVia
         {
             // Return value 0 means the port opened. Data callbacks are attached only in that case.
             _handler = new PortVCP(comPort, baudrate);
-            var isConnected = _handler.Connect();
-            this.isConnected = isConnected == 0;
+            var result = _handler.Connect();
+            this.isConnected = result == 0;
 
-            if (isConnected == 0)
+            if (result == 0)
             {
                 ((PortVCP)_handler).SetDelegate(ReceiveData);
             }
 
-            return isConnected;
+            return result;
         }
 
         /// <summary>
@@ -87,10 +87,10 @@ namespace AlnoVia
         /// <returns></returns>
         public uint Disconnect()
         {
-            var isDisconnected = _handler.Disconnect();
-            this.isConnected = isDisconnected != 0;
+            var result = _handler.Disconnect();
+            this.isConnected = result != 0;
 
-            return isDisconnected;
+            return result;
         }
 
         /// <summary>
@@ -810,13 +810,13 @@ namespace AlnoVia
                 // "ABCDE" gives 2 words, "ABCD,E000".
                 double writeLength = Math.Ceiling((double)(writeData.Length) / 4);
                 writeData = writeData.PadRight(4 * (int)writeLength, '0');
-                StringBuilder newWriteLength = new StringBuilder();
+                StringBuilder words = new StringBuilder();
                 for (int i = 0; i < (int)writeLength; i++)
                 {
-                    newWriteLength.Append(writeData.Substring(i * 4, 4));
+                    words.Append(writeData.Substring(i * 4, 4));
                     if (i < (int)(writeLength - 1))
                     {
-                        newWriteLength.Append(",");
+                        words.Append(",");
                     }
                 }
                 // The frame text is area, offset, word count and words. Example: for area value 1
@@ -824,16 +824,16 @@ namespace AlnoVia
                 var writeStr = string.Format("{0},{1},{2},{3}",
                     (int)dataArea,
                     offset > 9 ? offset.ToString("x") : offset.ToString(),
-                    (int)(writeLength), newWriteLength.ToString());
-                var bt1 = Encoding.Default.GetBytes(writeStr);
+                    (int)(writeLength), words.ToString());
+                var bt = Encoding.Default.GetBytes(writeStr);
 
-                command = new byte[5 + bt1.Length];
+                command = new byte[5 + bt.Length];
                 command[0] = 0x7E;
                 command[1] = 0x61;
                 command[2] = 0x77;
-                for (int i = 0; i < bt1.Length; i++)
+                for (int i = 0; i < bt.Length; i++)
                 {
-                    command[3 + (i)] = bt1[i];
+                    command[3 + (i)] = bt[i];
                 }
                 command[command.Length - 2] = 0x0D;
                 command[command.Length - 1] = 0x0A;
@@ -851,16 +851,16 @@ namespace AlnoVia
         {
             // Bit flags for the lock mask: kill password 16, access password 8, EPC 4, TID 2, user
             // 1. Example: kill plus EPC gives 20.
-            var bytes = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
-            return CommonLock(bytes, bytes, password);
+            var mask = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
+            return CommonLock(mask, mask, password);
         }
 
         public uint UnLock(bool isLockKillPwd, bool isLockAccessPwd, bool isLockEPC, bool isLockTID, bool isLockUser, string password)
         {
-            var bytes = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
+            var mask = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
             // Unlock sends action 0 with the same mask. Example: kill plus EPC gives "00,14",
             // where Lock would send "14,14".
-            return CommonLock(0, bytes, password);
+            return CommonLock(0, mask, password);
         }
 
         private uint CommonLock(int action, int mask, string password, byte cmd = 0x6C)
@@ -871,8 +871,8 @@ namespace AlnoVia
                 SetPassword(password);
                 Thread.Sleep(100);
                 // Action and mask are each sent as two uppercase hex digits.
-                string lockss = action.ToString("X2") + "," + mask.ToString("X2");
-                var bt = Encoding.Default.GetBytes(lockss);
+                string lockData = action.ToString("X2") + "," + mask.ToString("X2");
+                var bt = Encoding.Default.GetBytes(lockData);
                 command = new byte[5 + bt.Length];
                 command[0] = 0x7E;
                 command[1] = 0x61;
@@ -894,9 +894,9 @@ namespace AlnoVia
 
         public uint PermaLock(bool isLockKillPwd, bool isLockAccessPwd, bool isLockEPC, bool isLockTID, bool isLockUser, string password)
         {
-            var bytes = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
+            var mask = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
             // Permanent lock reuses the lock frame layout with code 0x70 in place of 0x6C.
-            return CommonLock(bytes, bytes, password, 0x70);
+            return CommonLock(mask, mask, password, 0x70);
         }
 
         public uint SetAccessPassword(string accessPassword, string password)
@@ -1088,9 +1088,9 @@ namespace AlnoVia
                                 {
                                     // Example: the fields "2550,-310" become "25.50" and "-3.10".
                                     // Both values are scaled by 1/100.
-                                    var temperature1 = (double.Parse(recvStrArr[0]) / 100).ToString("F2");
-                                    var temperature2 = (double.Parse(recvStrArr[1]) / 100).ToString("F2");
-                                    velviVelDelegate.whenReceivedWorkTemperature?.Invoke(temperature1, temperature2);
+                                    var workTemp = (double.Parse(recvStrArr[0]) / 100).ToString("F2");
+                                    var threshold = (double.Parse(recvStrArr[1]) / 100).ToString("F2");
+                                    velviVelDelegate.whenReceivedWorkTemperature?.Invoke(workTemp, threshold);
                                 }
                                 break;
                             case 0x44:
@@ -1182,19 +1182,19 @@ namespace AlnoVia
                                 recvStrArr = Encoding.ASCII.GetString(dataStr).Split(delimiter);
                                 if (recvStrArr.Length == 2)
                                 {
-                                    var statr = 0;
+                                    var min = 0;
                                     // A minimum power below 10 is reported as 10. The maximum is
                                     // passed through unchanged. Example: "5,30" is reported as
                                     // (10, 30).
                                     if (int.Parse(recvStrArr[0]) < 10)
                                     {
-                                        statr = 10;
+                                        min = 10;
                                     }
                                     else
                                     {
-                                        statr = int.Parse(recvStrArr[0]);
+                                        min = int.Parse(recvStrArr[0]);
                                     }
-                                    velviVelDelegate.whenReceivedPowerRange?.Invoke(statr, int.Parse(recvStrArr[1]));
+                                    velviVelDelegate.whenReceivedPowerRange?.Invoke(min, int.Parse(recvStrArr[1]));
                                 }
                                 break;
                             case 0x6d:
@@ -1242,7 +1242,7 @@ namespace AlnoVia
                                 // delivered. Example: "1,2550,0,2310" reports "23.10".
                                 if (recvStrArr.Length == 4)
                                 {
-                                    var th = (double.Parse(recvStrArr[1]) / 100).ToString("F2");
+                                    var threshold = (double.Parse(recvStrArr[1]) / 100).ToString("F2");
                                     var temp = (double.Parse(recvStrArr[3]) / 100).ToString("F2");
                                     velviVelDelegate.whenReceivedTemperature?.Invoke(temp);
                                 }
@@ -1302,16 +1302,16 @@ namespace AlnoVia
                                 var resultCode = Convert.ToUInt16(Encoding.Default.GetString(buffer.Skip(3).Take(4).ToArray()), 16);
                                 var commandType = (Types.CommandType)buffer[8];
                                 var tagData = MakeTagData(buffer, 10, Types.InventoryType.EPC, ref lastIndex);
-                                string[] ppassword = new string[] { };
+                                string[] readMemory = new string[] { };
                                 // Anything between the end of the tag data and the CR LF is split
                                 // on ',' and passed as the string array. When nothing follows the
                                 // tag, the array stays empty.
                                 if (lastIndex + 1 < buffer.Length - 2)
                                 {
-                                    ppassword = Encoding.Default.GetString(buffer.Skip(lastIndex + 1).Take(buffer.Length - lastIndex - 2 - 1).ToArray()).Split(',');
+                                    readMemory = Encoding.Default.GetString(buffer.Skip(lastIndex + 1).Take(buffer.Length - lastIndex - 2 - 1).ToArray()).Split(',');
                                 }
 
-                                velviVelDelegate.whenReceivedReadTagData?.Invoke(commandType, (Types.ResultCode)resultCode, tagData, ppassword);
+                                velviVelDelegate.whenReceivedReadTagData?.Invoke(commandType, (Types.ResultCode)resultCode, tagData, readMemory);
                                 break;
                             case Types.RcvDataType.StatusData:
 
@@ -1373,7 +1373,7 @@ namespace AlnoVia
         /// bytes consumed. The method returns an empty TagData when the length byte is unflagged or
         /// any index goes out of range.
         /// </summary>
-        private TagData MakeTagData(byte[] buffer, int lengthIndex, Types.InventoryType tagType, ref int lastIndex)
+        private TagData MakeTagData(byte[] buffer, int lengthIndex, Types.InventoryType inventoryType, ref int lastIndex)
         {
             try
             {
@@ -1416,7 +1416,7 @@ namespace AlnoVia
                             index += 4;
                         }
 
-                        if (tagType == Types.InventoryType.Humiture)
+                        if (inventoryType == Types.InventoryType.Humiture)
                         {
                             if (index < buffer.Length - 2)
                             {
