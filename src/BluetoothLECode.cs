@@ -53,7 +53,7 @@ namespace AlnoVia
         private bool isConnecting = false;
 
         List<DeviceInformation> Devices = new List<DeviceInformation>();
-        private string CurrentDeviceMAC { get; set; }
+        private string CurrentDeviceId { get; set; }
         private BluetoothLEDevice CurrentDevice { get; set; }
         private string CurrentDeviceName = "";
         private const string ServiceGuid = "0000FFF0-0000-1000-8000-00805F9B34FB";
@@ -176,7 +176,7 @@ namespace AlnoVia
             // Skip the request when this id is already mid-connect, or when a device with this id
             // is held and its service and both characteristics are set. Any other case tears down
             // the held handles and starts over.
-            if ((this.isConnecting && this.CurrentDeviceMAC == deviceId) || (this.CurrentDeviceMAC != ""
+            if ((this.isConnecting && this.CurrentDeviceId == deviceId) || (this.CurrentDeviceId != ""
                 && this.CurrentDevice != null && this.CurrentDevice.DeviceId == deviceId && this.CurrentService != null
                 && this.CurrentReadCharacteristic != null && this.CurrentWriteCharacteristic != null))
             {
@@ -199,7 +199,7 @@ namespace AlnoVia
             // Thread.Sleep blocks the calling thread for 200 ms after the old device and service
             // are disposed, before the new connection is requested.
             Thread.Sleep(200);
-            this.CurrentDeviceMAC = deviceId;
+            this.CurrentDeviceId = deviceId;
             this.isConnecting = true;
             try
             {
@@ -219,7 +219,7 @@ namespace AlnoVia
                     else
                     {
                         this.isConnecting = false;
-                        this.CurrentDeviceMAC = "";
+                        this.CurrentDeviceId = "";
                         if (this.whenDeviceIsConnected != null)
                         {
                             this.whenDeviceIsConnected(false);
@@ -252,7 +252,7 @@ namespace AlnoVia
                     // report false only once, until a later descriptor write clears it.
                     this.asyncLock = true;
                     this.isConnecting = false;
-                    this.CurrentDeviceMAC = "";
+                    this.CurrentDeviceId = "";
                 }
             }
             else if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
@@ -293,7 +293,7 @@ namespace AlnoVia
                             // An empty service result resets the connection state, so a later
                             // ConnectDevice with the same id is not skipped.
                             this.isConnecting = false;
-                            this.CurrentDeviceMAC = "";
+                            this.CurrentDeviceId = "";
                             Log.Info("BLE: Services count = 0(" + CurrentDeviceName + ")");
                             if (this.whenDeviceIsConnected != null)
                             {
@@ -304,7 +304,7 @@ namespace AlnoVia
                     catch (Exception)
                     {
                         this.isConnecting = false;
-                        this.CurrentDeviceMAC = "";
+                        this.CurrentDeviceId = "";
                         Log.Error("BLE: No service found(" + CurrentDeviceName + ")");
                         if (this.whenDeviceIsConnected != null)
                         {
@@ -347,7 +347,7 @@ namespace AlnoVia
                     else
                     {
                         this.isConnecting = false;
-                        this.CurrentDeviceMAC = "";
+                        this.CurrentDeviceId = "";
                         Log.Info("CurrentWriteCharacteristic count = 0(" + CurrentDeviceName + ")");
                         if (this.whenDeviceIsConnected != null)
                         {
@@ -404,7 +404,7 @@ namespace AlnoVia
                     else
                     {
                         this.isConnecting = false;
-                        this.CurrentDeviceMAC = "";
+                        this.CurrentDeviceId = "";
                         this.asyncLock = false;
                         Log.Info("CurrentReadCharacteristic count = 0(" + CurrentDeviceName + ")");
                         if (this.whenDeviceIsConnected != null)
@@ -500,7 +500,7 @@ namespace AlnoVia
                 this.CurrentDevice.Dispose();
                 this.CurrentDevice = null;
             }
-            this.CurrentDeviceMAC = "";
+            this.CurrentDeviceId = "";
             this.isConnecting = false;
             if (this.whenDeviceIsConnected != null)
             {

@@ -35,7 +35,7 @@ namespace AlnoVia
 
         private Windows.Devices.Bluetooth.BluetoothDevice  CurrentDevice { get; set; }
 
-        private string currentDeviceMac = "";
+        private string currentDeviceId = "";
         private string CurrentDeviceName = "";
         private string currentRemoteServiceName = "";
         bool isConnecting = false;
@@ -158,18 +158,18 @@ namespace AlnoVia
             
             // Skip when a connect to the same id is already in progress, or a socket is already
             // open to this device.
-            if ((isConnecting == true && currentDeviceMac == deviceId)
-                || (currentDeviceMac != "" && chatSocket != null && currentDeviceMac == deviceId)
+            if ((isConnecting == true && currentDeviceId == deviceId)
+                || (currentDeviceId != "" && chatSocket != null && currentDeviceId == deviceId)
                 )
             {
                 return;
             }
             // An open socket to a different device is torn down before reconnecting.
-            if(currentDeviceMac != "" && chatSocket != null && currentDeviceMac != deviceId)
+            if(currentDeviceId != "" && chatSocket != null && currentDeviceId != deviceId)
             {
                 DisconnectDevice();
             }
-            currentDeviceMac = deviceId;
+            currentDeviceId = deviceId;
             isConnecting = true;
 
             try
@@ -211,7 +211,7 @@ namespace AlnoVia
                                 Log.Error("SPP: Connect invalid operation exception: " + ioe.Message + "(" + CurrentDeviceName + ")");
                                 DisconnectDevice();
                                 isConnecting = false;
-                                currentDeviceMac = "";
+                                currentDeviceId = "";
                                 if (whenDeviceIsConnected != null)
                                 {
                                     whenDeviceIsConnected(false);
@@ -232,7 +232,7 @@ namespace AlnoVia
                                 // get false twice on these paths.
                                 DisconnectDevice();
                                 isConnecting = false;
-                                currentDeviceMac = "";
+                                currentDeviceId = "";
                                 if (whenDeviceIsConnected != null)
                                 {
                                     whenDeviceIsConnected(false);
@@ -260,7 +260,7 @@ namespace AlnoVia
                         else
                         {
                             isConnecting = false;
-                            currentDeviceMac = "";
+                            currentDeviceId = "";
                             Log.Info("SPP: GetRfcommServicesAsync count = 0(" + CurrentDeviceName + ")");
                             if (whenDeviceIsConnected != null)
                             {
@@ -271,7 +271,7 @@ namespace AlnoVia
                     else
                     {
                         isConnecting = false;
-                        currentDeviceMac = "";
+                        currentDeviceId = "";
                         if (whenDeviceIsConnected != null)
                         {
                             whenDeviceIsConnected(false);
@@ -283,7 +283,7 @@ namespace AlnoVia
             {
 
                 isConnecting = false;
-                currentDeviceMac = "";
+                currentDeviceId = "";
                 Log.Error("SPP: No device found" + ex.ToString());
                 if(whenDeviceIsConnected != null)
                 {
