@@ -266,8 +266,7 @@ namespace AlnoVia
         }
         private async Task SelectDeviceService()
         {
-            Guid ServiceGuidFFF0 = new Guid(ServiceGuid);
-            this.CurrentDevice.GetGattServicesForUuidAsync(ServiceGuidFFF0).Completed = (asyncInfo, asyncStatus) =>
+            this.CurrentDevice.GetGattServicesForUuidAsync(new Guid(ServiceGuid)).Completed = (asyncInfo, asyncStatus) =>
             {
                 if (AsyncStatus.Completed == asyncStatus)
                 {
@@ -323,8 +322,7 @@ namespace AlnoVia
         }
         private async Task GetCurrentWriteCharacteristic()
         {
-            Guid WriteCharacteristicGuidFFF2 = new Guid(WriteCharacteristicGuid);
-            this.CurrentService.GetCharacteristicsForUuidAsync(WriteCharacteristicGuidFFF2).Completed = async (asyncInfo, asyncStatus) =>
+            this.CurrentService.GetCharacteristicsForUuidAsync(new Guid(WriteCharacteristicGuid)).Completed = async (asyncInfo, asyncStatus) =>
             {
                 if (AsyncStatus.Completed == asyncStatus)
                 {
@@ -366,8 +364,7 @@ namespace AlnoVia
         }
         private async Task GetCurrentReadCharacteristic()
         {
-            Guid CharacteristicUuid = new Guid(ReadCharacteristicGuid);
-            this.CurrentService.GetCharacteristicsForUuidAsync(CharacteristicUuid).Completed = async (asyncInfo, asyncStatus) =>
+            this.CurrentService.GetCharacteristicsForUuidAsync(new Guid(ReadCharacteristicGuid)).Completed = async (asyncInfo, asyncStatus) =>
             {
                 if (AsyncStatus.Completed == asyncStatus)
                 {

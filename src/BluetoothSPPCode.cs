@@ -183,11 +183,7 @@ namespace AlnoVia
                     // A device that is no longer available completes with a null result.
                     if (asyncStatus == AsyncStatus.Completed && asyncInfo.GetResults() != null)
                     {
-                        var results = asyncInfo.GetResults();
-
-                        var device = results;
-
-                        CurrentDevice = device;
+                        CurrentDevice = asyncInfo.GetResults();
 
                         CurrentDeviceName = CurrentDevice.Name;
 
