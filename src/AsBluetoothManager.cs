@@ -10,7 +10,7 @@ namespace AlnoVia
     {
         public delegate void WhenReceivedDeviceList(List<BluetoothDevice> devices);
         public WhenReceivedDeviceList whenReceivedDeviceList = null;
-        Types.BluetoothType BluetoothTypeProp { get; set; }
+        Types.BluetoothType SearchBluetoothType { get; set; }
 
         private static readonly object locker = new object();
 
@@ -78,7 +78,7 @@ namespace AlnoVia
         public void StartSearching(Types.BluetoothType type)
         {
             // Stored before the watcher starts so GetSearchBluetoothType sees the new type.
-            BluetoothTypeProp = type;
+            SearchBluetoothType = type;
             if (type == Types.BluetoothType.BluetoothBLE)
             {
                 bluetoothLECode.StartBleDeviceWatcher();
@@ -96,7 +96,7 @@ namespace AlnoVia
         }
         public Types.BluetoothType GetSearchBluetoothType()
         {
-            return BluetoothTypeProp;
+            return SearchBluetoothType;
         }
         #endregion
     }
