@@ -1,7 +1,3 @@
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Enumeration;
-using Types = AlnoVia.Types;
-
 namespace AlnoVia
 {
     /// <summary>
@@ -13,7 +9,7 @@ namespace AlnoVia
         public string DeviceID { get; set; }
         public string DeviceName { get; set; }
         /// <summary>
-        /// BLE, CLASSIC or DUAL decides which Bluetooth stack is used to reach the device.
+        /// BluetoothBLE or BluetoothSPP decides which Bluetooth stack is used to reach the device.
         /// </summary>
         public Types.BluetoothType DeviceBluetoothType { get; set; }
     }

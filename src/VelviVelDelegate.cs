@@ -64,7 +64,7 @@ namespace AlnoVia
 
         /// <summary>
         /// Unlike WhenReceivedTagData, this carries the command and result code, so a handler can
-        /// tell a failed access such as ACCESS_PASSWORD_ERROR from a good read. readMemory holds
+        /// tell a failed access such as MemoryLocked from a good read. readMemory holds
         /// the memory contents read from the tag as strings.
         /// </summary>
         public delegate void WhenReceivedReadTagData(Types.CommandType commandType, Types.ResultCode resultCode, TagData tagData, string[] readMemory);
@@ -101,7 +101,7 @@ namespace AlnoVia
         public delegate void WhenReceivedSession(int session);
         public delegate void WhenReceivedStartInventoryResult();
         /// <summary>
-        /// Trigger and mode buttons share ButtonActionStatus, so both may report Invalid.
+        /// Trigger and mode buttons share ButtonActionStatus, so both report Up or Down.
         /// </summary>
         public delegate void WhenReceivedTriggerStatus(Types.ButtonActionStatus buttonActionStatus);
         public delegate void WhenReceivedModeStatus(Types.ButtonActionStatus buttonActionStatus);
