@@ -357,7 +357,7 @@ namespace AlnoVia
         /// <returns></returns>
         public uint RestoreFactorySettings()
         {
-            command = new byte[] { 0x7E, 0x61, 0x61, 0x0D, 0x0A };
+            command = new byte[] { 0x7E, 0x61, (byte)Types.CommandType.DefaultParam, 0x0D, 0x0A };
             return _handler.Send(command);
         }
 
@@ -664,31 +664,31 @@ namespace AlnoVia
 
         public uint StartBarcodeScan()
         {
-            command = new byte[] { 0x7E, 0x61, 0x64, 0x0D, 0x0A };
+            command = new byte[] { 0x7E, 0x61, (byte)Types.CommandType.DecodeStart, 0x0D, 0x0A };
             return _handler.Send(command);
         }
 
         public uint Stop()
         {
-            command = new byte[] { 0x7E, 0x61, 0x73, 0x0D, 0x0A };
+            command = new byte[] { 0x7E, 0x61, (byte)Types.CommandType.Stop, 0x0D, 0x0A };
             return _handler.Send(command);
         }
 
         public uint StartInventory()
         {
-            command = new byte[] { 0x7E, 0x61, 0x66, 0x0D, 0x0A };
+            command = new byte[] { 0x7E, 0x61, (byte)Types.CommandType.Inventory, 0x0D, 0x0A };
             return _handler.Send(command);
         }
 
         public uint StartInventoryMoisture()
         {
-            command = new byte[] { 0x7E, 0x61, 0x66, 0x30, 0x0D, 0x0A };
+            command = new byte[] { 0x7E, 0x61, (byte)Types.CommandType.Inventory, 0x30, 0x0D, 0x0A };
             return _handler.Send(command);
         }
 
         public uint StartInventoryTemperature()
         {
-            command = new byte[] { 0x7E, 0x61, 0x66, 0x31, 0x2C, 0x30, 0x0D, 0x0A, };
+            command = new byte[] { 0x7E, 0x61, (byte)Types.CommandType.Inventory, 0x31, 0x2C, 0x30, 0x0D, 0x0A, };
             return _handler.Send(command);
         }
 
@@ -784,7 +784,7 @@ namespace AlnoVia
                 command = new byte[5 + bt.Length];
                 command[0] = 0x7E;
                 command[1] = 0x61;
-                command[2] = 0x72;
+                command[2] = (byte)Types.CommandType.ReadMemory;
                 for (int i = 0; i < bt.Length; i++)
                 {
                     command[3 + (i)] = bt[i];
@@ -830,7 +830,7 @@ namespace AlnoVia
                 command = new byte[5 + bt.Length];
                 command[0] = 0x7E;
                 command[1] = 0x61;
-                command[2] = 0x77;
+                command[2] = (byte)Types.CommandType.WriteMemory;
                 for (int i = 0; i < bt.Length; i++)
                 {
                     command[3 + (i)] = bt[i];
@@ -863,7 +863,7 @@ namespace AlnoVia
             return CommonLock(0, mask, password);
         }
 
-        private uint CommonLock(int action, int mask, string password, byte cmd = 0x6C)
+        private uint CommonLock(int action, int mask, string password, byte cmd = (byte)Types.CommandType.Lock)
         {
             try
             {
@@ -895,8 +895,8 @@ namespace AlnoVia
         public uint PermaLock(bool isLockKillPwd, bool isLockAccessPwd, bool isLockEPC, bool isLockTID, bool isLockUser, string password)
         {
             var mask = ((isLockKillPwd ? 16 : 0) + (isLockAccessPwd ? 8 : 0) + (isLockEPC ? 4 : 0) + (isLockTID ? 2 : 0) + (isLockUser ? 1 : 0));
-            // Permanent lock reuses the lock frame layout with code 0x70 in place of 0x6C.
-            return CommonLock(mask, mask, password, 0x70);
+            // Permanent lock reuses the lock frame layout with code PermaLock in place of Lock.
+            return CommonLock(mask, mask, password, (byte)Types.CommandType.PermaLock);
         }
 
         public uint SetAccessPassword(string accessPassword, string password)
@@ -919,7 +919,7 @@ namespace AlnoVia
                 command = new byte[5 + bt.Length];
                 command[0] = 0x7E;
                 command[1] = 0x61;
-                command[2] = 0x6B;
+                command[2] = (byte)Types.CommandType.Kill;
                 for (int i = 0; i < bt.Length; i++)
                 {
                     command[3 + i] = bt[i];
@@ -1278,15 +1278,15 @@ namespace AlnoVia
                     {
                         switch (buffer[2])
                         {
-                            case 0x64: velviVelDelegate.whenReceivedStartBarcodeScanResult?.Invoke(); break;
-                            case 0x66: velviVelDelegate.whenReceivedStartInventoryResult?.Invoke(); break;
-                            case 0x72: velviVelDelegate.whenReceivedReadResult?.Invoke(); break;
-                            case 0x77: velviVelDelegate.whenReceivedWriteResult?.Invoke(); break;
-                            case 0x61: velviVelDelegate.whenReceivedRestoreFactorySettings?.Invoke(); break;
-                            case 0x6b: velviVelDelegate.whenReceivedKillResult?.Invoke(); break;
-                            case 0x6c: velviVelDelegate.whenReceivedLockResult?.Invoke(); break;
-                            case 0x73: velviVelDelegate.whenReceivedStopResult?.Invoke(); break;
-                            case 0x70: velviVelDelegate.whenReceivedPermaLockResult?.Invoke(); break;
+                            case (byte)Types.CommandType.DecodeStart: velviVelDelegate.whenReceivedStartBarcodeScanResult?.Invoke(); break;
+                            case (byte)Types.CommandType.Inventory: velviVelDelegate.whenReceivedStartInventoryResult?.Invoke(); break;
+                            case (byte)Types.CommandType.ReadMemory: velviVelDelegate.whenReceivedReadResult?.Invoke(); break;
+                            case (byte)Types.CommandType.WriteMemory: velviVelDelegate.whenReceivedWriteResult?.Invoke(); break;
+                            case (byte)Types.CommandType.DefaultParam: velviVelDelegate.whenReceivedRestoreFactorySettings?.Invoke(); break;
+                            case (byte)Types.CommandType.Kill: velviVelDelegate.whenReceivedKillResult?.Invoke(); break;
+                            case (byte)Types.CommandType.Lock: velviVelDelegate.whenReceivedLockResult?.Invoke(); break;
+                            case (byte)Types.CommandType.Stop: velviVelDelegate.whenReceivedStopResult?.Invoke(); break;
+                            case (byte)Types.CommandType.PermaLock: velviVelDelegate.whenReceivedPermaLockResult?.Invoke(); break;
                         }
                     }
                     else if (buffer[1] == 'e')
