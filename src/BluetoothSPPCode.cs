@@ -390,8 +390,11 @@ namespace AlnoVia
         {
             if(chatReader!= null)
             {
-                chatReader.Dispose();
+                // The field is cleared before the reader is disposed: disposing ends the receive
+                // loop's read, and the loop must then find no reader left to disconnect.
+                var reader = chatReader;
                 chatReader = null;
+                reader.Dispose();
             }
             if (chatSocket != null)
             {
