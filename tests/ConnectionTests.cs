@@ -146,6 +146,8 @@ namespace AlnoVia.Tests
                 Assert.Equal(85, Result(battery));
                 bool again;
                 Assert.False(reports.TryTake(out again, 300), "a second report came");
+                // Before the second reader closes, so that no late report reaches the next test.
+                Sdk.Disconnect();
             }
         }
 
@@ -163,6 +165,8 @@ namespace AlnoVia.Tests
                 Assert.True(Next(reports));
                 Sdk.GetBattery();
                 Assert.Equal("~re\r\n", second.ReadFrame());
+                // Before the second reader closes, so that no late report reaches the next test.
+                Sdk.Disconnect();
             }
         }
 
